@@ -147,7 +147,7 @@ namespace eDriver
                             PrinterSettings ps = new PrinterSettings();
                             log.Debug(ps.PrinterName);
                             log.Debug(Dd.Port);
-                            bool Success = RawPrinterHelper.SLSendStringToPrinter(Dd.Port, Result);
+                            bool Success = RawPrinterHelper.SLSendStringToPrinter(ps.PrinterName, Result);
                             log.Debug(Success.ToString());
                             log.Debug("SL string end");
                         }
@@ -359,7 +359,7 @@ namespace eDriver
             }
             catch (Exception ex)
             {
-                log.Error(ex.Message, ex);
+                log.Error(ex.Message, null, ex);
                 string Return_JSON = "{\"msg\":\"" + ex.Message + "\"}";
                 int messageLength = Return_JSON.Length;
 

@@ -379,7 +379,6 @@ namespace eDriver.Weighbridge
                 RtsEnable = settings.RtsEnable,
                 ReadTimeout = 500,
                 WriteTimeout = 500,
-                ReceivedBytesThreshold = 1,
                 ReadBufferSize = 8192,
                 WriteBufferSize = 2048,
                 Encoding = Encoding.ASCII

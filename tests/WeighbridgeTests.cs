@@ -78,22 +78,21 @@ namespace eDriver.Tests
             Assert.False(new WeighbridgeWeightParser().TryParse(Encoding.ASCII.GetBytes("\x02 12a456\x03"), out _));
         }
 
+        static string ValidationError(Action<WeighbridgeSerialSettings> change)
+        {
+            var settings = WeighbridgeSerialSettings.CreateDefault("COM1");
+            change(settings);
+            return Assert.Throws<InvalidOperationException>(() => settings.Validate()).Message;
+        }
+
         [Fact]
         public void SerialSettingsAreValidatedRuleByRule()
         {
-            var settings = WeighbridgeSerialSettings.CreateDefault("COM1");
-            settings.Validate();
-            settings.DataBits = 9;
-            Assert.Equal("Data bits must be from 5 to 8.", Assert.Throws<InvalidOperationException>(() => settings.Validate()).Message);
-            settings = WeighbridgeSerialSettings.CreateDefault("COM1");
-            settings.BaudRate = 0;
-            Assert.Equal("Baud rate must be greater than zero.", Assert.Throws<InvalidOperationException>(() => settings.Validate()).Message);
-            settings = WeighbridgeSerialSettings.CreateDefault("COM1");
-            settings.StopBits = System.IO.Ports.StopBits.None;
-            Assert.Equal("Stop bits must be 1, 1.5, or 2.", Assert.Throws<InvalidOperationException>(() => settings.Validate()).Message);
-            settings = WeighbridgeSerialSettings.CreateDefault("COM1");
-            settings.Parity = (System.IO.Ports.Parity)9;
-            Assert.Equal("Parity is not valid.", Assert.Throws<InvalidOperationException>(() => settings.Validate()).Message);
+            WeighbridgeSerialSettings.CreateDefault("COM1").Validate();
+            Assert.Equal("Data bits must be from 5 to 8.", ValidationError(s => s.DataBits = 9));
+            Assert.Equal("Baud rate must be greater than zero.", ValidationError(s => s.BaudRate = 0));
+            Assert.Equal("Stop bits must be 1, 1.5, or 2.", ValidationError(s => s.StopBits = System.IO.Ports.StopBits.None));
+            Assert.Equal("Parity is not valid.", ValidationError(s => s.Parity = (System.IO.Ports.Parity)9));
         }
 
         [Fact]

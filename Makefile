@@ -3,7 +3,7 @@
 STUBS = stubs/bin/libwinspool.Drv.so stubs/bin/modemlines.so
 CERTIFICATE = eDriver Test Signer
 
-test: build certificate
+test: $(STUBS) certificate
 	xvfb-run -a dotnet test eDriver.slnx
 
 build: $(STUBS)

@@ -14,11 +14,13 @@ namespace eDriver.Tests
     {
         public readonly string Log, Mails;
         public readonly string[] ErrorHtml;
+        public readonly bool Served;
 
         public ExampleRun()
         {
             string example = Path.Combine(Browser.Stubs, "..", "002_LogManagerExt", "example", "bin", new DirectoryInfo(Browser.ExeFolder).Parent.Name, "net48");
             File.Delete(Path.Combine(example, "Error.html"));
+            File.Delete(Path.Combine(example, "App_Data", "Error.html"));
             File.Delete(Path.Combine(example, "LogExample.log"));
             var smtp = Process.Start(Browser.StartInfo("python3", "-u -m smtpd -n -c DebuggingServer 127.0.0.1:2525"));
             try
@@ -33,7 +35,8 @@ namespace eDriver.Tests
             }
             Mails = smtp.StandardOutput.ReadToEnd();
             Log = File.ReadAllText(Path.Combine(example, "LogExample.log"));
-            ErrorHtml = File.ReadAllLines(Path.Combine(example, "Error.html"));
+            ErrorHtml = File.ReadAllLines(Path.Combine(example, "App_Data", "Error.html"));
+            Served = File.Exists(Path.Combine(example, "Error.html"));
         }
 
         static bool Listening(int port)
@@ -68,13 +71,14 @@ namespace eDriver.Tests
         [Fact]
         public void ErrorsInARequestGoToErrorHtmlAndMailButDeadlocksAreNotMailed()
         {
+            Assert.False(run.Served);
             Assert.Equal(4, run.ErrorHtml.Length);
             Assert.Contains("Exception: Message: Order 42 could not be saved<br><b> Url : http://127.0.0.1/Default.aspx </b>", run.ErrorHtml[0]);
             Assert.Contains("<b>Query Name: usp_SaveOrder</b>", run.ErrorHtml[1]);
             Assert.Contains("was deadlocked", run.ErrorHtml[2]);
-            // FromAngualr: three folders up from /api/orders/save/, and wrapped although an exception came with it.
+            // FromAngualr: App_Data three folders up from /api/orders/save/; the exception's details, wrapped.
             Assert.Contains("<h2>#WEB API Details @", run.ErrorHtml[3]);
-            Assert.Contains("Order 43 could not be saved<br><b> Url : http://127.0.0.1/api/orders/save/Default.aspx </b>", run.ErrorHtml[3]);
+            Assert.Contains("Order 43 could not be saved</b><br>ObjE -- Data is Null<br><br><b> Url : http://127.0.0.1/api/orders/save/Default.aspx </b>", run.ErrorHtml[3]);
             Assert.Equal(3, run.Mails.Split(new[] { "MESSAGE FOLLOWS" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("From: alerts@mail.example", run.Mails);
             Assert.Contains("To: support@mail.example", run.Mails);

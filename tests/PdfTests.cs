@@ -42,7 +42,7 @@ namespace eDriver.Tests
         static object Request(int withDigitalSign, string certificateName, string signType) => new
         {
             PrintType = "PDF",
-            DocumentName = "INV/7.a",
+            DocumentName = "Reçu INV/7.a",
             Data = Document,
             Port = "",
             WithDigitalSign = withDigitalSign,
@@ -72,8 +72,8 @@ namespace eDriver.Tests
         [Fact]
         public void UnknownCertificateRepliesWithTheSignersMessage()
         {
-            var reply = Browser.Send(Request(1, "Nobody Such", "pdf"));
-            Assert.Equal("Certificate 'Nobody Such' with a private key is not in the personal certificate store.", (string)reply["msg"]);
+            var reply = Browser.Send(Request(1, "Nobody \"Such\"", "pdf"));
+            Assert.Equal("Certificate 'Nobody \"Such\"' with a private key is not in the personal certificate store.", (string)reply["msg"]);
         }
 
         [Fact]
@@ -82,7 +82,7 @@ namespace eDriver.Tests
             EmptyTemp();
             Browser.Send(Request(1, Certificate, "print"));
             string signed = Directory.GetFiles(Temp, "*INV_7_a_*_Sign.pdf").Single();
-            Assert.Contains("Signature is Valid.", Browser.Run("pdfsig", signed));
+            Assert.Contains("Signature is Valid.", Browser.Run("pdfsig", "\"" + signed + "\""));
         }
 
         [Fact]
@@ -96,7 +96,7 @@ namespace eDriver.Tests
             Browser.Send(Request(0, "", ""));
             Assert.False(File.Exists(old));
             string saved = Directory.GetFiles(Temp).Single();
-            Assert.Matches(@"/[0-9]{3}INV_7_a-valdaZa\.pdf$", saved);
+            Assert.Matches(@"/[0-9]{3}Reçu INV_7_a-valdaZa\.pdf$", saved);
             Assert.Equal(Convert.FromBase64String(Document), File.ReadAllBytes(saved));
         }
     }

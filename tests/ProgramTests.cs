@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using KeyGenerator;
 using Newtonsoft.Json.Linq;
@@ -52,15 +53,19 @@ namespace eDriver.Tests
         {
             var reply = Browser.Send(new { PrintType = "System" });
             Assert.Equal(new KeyGeneration().GetSystemKey(), (string)reply["msg"]);
+            reply = Browser.Send(new { PrintType = "System", WithDigitalSign = 1 });
+            Assert.Equal(new KeyGeneration().GetSystemKey(), (string)reply["msg"]);
         }
 
         [Fact]
         public void FailureRepliesWithTheMessageAndLogsTheError()
         {
             string expected = Assert.Throws<FormatException>(() => Convert.FromBase64String("not base64!")).Message;
+            File.Delete(Path.Combine(Browser.ExeFolder, "eDriver.log"));
             var reply = Browser.Send(new { PrintType = "DOS", Data = "not base64!", Port = "" });
             Assert.Equal(expected, (string)reply["msg"]);
-            Assert.Contains("ERROR eDriver.ProgramWithLog - " + expected, File.ReadAllText(Path.Combine(Browser.ExeFolder, "eDriver.log")));
+            Assert.Matches("ERROR eDriver.ProgramWithLog - <h2>#Error 0.8 Details .* Exception: Message " + Regex.Escape(expected) + "=> Trace",
+                File.ReadAllText(Path.Combine(Browser.ExeFolder, "eDriver.log")));
         }
 
         [Fact]
@@ -77,9 +82,11 @@ namespace eDriver.Tests
         [Fact]
         public void DosPrintToPortWritesTheTextFileAndRefusesShellCharacters()
         {
+            File.Delete(Path.Combine(Browser.ExeFolder, "LPT1"));
             var reply = Browser.Send(new { PrintType = "DOS", Data = Base64("TOKEN 7"), Port = "LPT1" });
             Assert.Equal("#DONE#", (string)reply["msg"]);
             Assert.Equal("TOKEN 7", File.ReadAllText(Path.Combine(Browser.ExeFolder, "valdaza.txt")));
+            Assert.Equal("TOKEN 7", File.ReadAllText(Path.Combine(Browser.ExeFolder, "LPT1")));
 
             reply = Browser.Send(new { PrintType = "DOS", Data = Base64("TOKEN 7"), Port = "LPT1&del x" });
             Assert.Equal("Invalid port name", (string)reply["msg"]);

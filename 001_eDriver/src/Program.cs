@@ -109,17 +109,18 @@ namespace eDriver
                     stdin.Read(bytes, 0, 4);
                     length = System.BitConverter.ToInt32(bytes, 0);
 
-                    StringBuilder sb = new StringBuilder();
+                    byte[] messageBytes = new byte[length];
                     for (int i = 0; i < length; i++)
                     {
-                        sb.Append((char)stdin.ReadByte());
+                        messageBytes[i] = (byte)stdin.ReadByte();
                     }
                     log.Debug("PlainText");
-                    string text = sb.ToString();
+                    string text = Encoding.UTF8.GetString(messageBytes);
                     log.Debug("data : " + text);
                     DriverData Dd = JsonConvert.DeserializeObject(text, typeof(DriverData)) as DriverData;
                     string returnString = "";
                     string weightResult = "";
+                    bool replySent = false;
                     Dd.DocumentName = new Random().Next(100, 999) + Dd.DocumentName;
                     if (Dd.PrintType == "System")
                     {
@@ -149,6 +150,7 @@ namespace eDriver
                             log.Debug(Dd.Port);
                             bool Success = RawPrinterHelper.SLSendStringToPrinter(ps.PrinterName, Result);
                             log.Debug(Success.ToString());
+                            if (!Success) throw new Exception("Printing to " + ps.PrinterName + " failed");
                             log.Debug("SL string end");
                         }
                         else
@@ -161,7 +163,7 @@ namespace eDriver
                             log.Debug("tempFile");
                             if (Dd.Port.IndexOfAny(new[] { '&', '|', '<', '>', '^', '"', '%', '\r', '\n' }) >= 0)
                                 throw new Exception("Invalid port name");
-                            System.Diagnostics.Process.Start("cmd", @"/c " + "type " + mainFolderPath + ">" + Dd.Port);
+                            System.Diagnostics.Process.Start("cmd", @"/c " + "type \"" + mainFolderPath + "\">" + Dd.Port);
                         }
                     }
                     else if (Dd.PrintType == "Weight")
@@ -201,6 +203,7 @@ namespace eDriver
 
                         if (Dd.WithDigitalSign == 1 && Dd.CertificateName != "")
                         {
+                            replySent = true;
                             bool withDigitalLast = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["DigitalSignLastPage"]);
                             string ImageName = Convert.ToString(System.Configuration.ConfigurationManager.AppSettings["ImageName"]);
                             bool StampAllPages = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["DigitalSignAllPage"]);
@@ -325,7 +328,7 @@ namespace eDriver
                     }
 
                     log.Debug("OpenStandardOutput!");
-                    if (Dd.WithDigitalSign == 0)
+                    if (!replySent)
                     {
                         if (Dd.PrintType == "Weight")
                         {
@@ -360,16 +363,8 @@ namespace eDriver
             catch (Exception ex)
             {
                 log.Error(ex.Message, null, ex);
-                string Return_JSON = "{\"msg\":\"" + ex.Message + "\"}";
-                int messageLength = Return_JSON.Length;
-
-                var stdout = Console.OpenStandardOutput();
-                stdout.WriteByte((byte)((messageLength >> 0) & 0xFF));
-                stdout.WriteByte((byte)((messageLength >> 8) & 0xFF));
-                stdout.WriteByte((byte)((messageLength >> 16) & 0xFF));
-                stdout.WriteByte((byte)((messageLength >> 24) & 0xFF));
-
-                Console.Write(Return_JSON);
+                string Return_JSON = JsonConvert.SerializeObject(new { msg = ex.Message });
+                WriteNativeMessageBytes(Encoding.UTF8.GetBytes(Return_JSON));
 
             }
         }
@@ -435,7 +430,7 @@ namespace eDriver
                     Dd.Port = Dd.Port.Split('#')[0];
                 }
                 p.StartInfo.Verb = "PrintTo";
-                p.StartInfo.Arguments = string.Format(@"/t ""{0}"" ""{1}""", full_path_with_name, Dd.Port);
+                p.StartInfo.Arguments = string.Format(@"""{0}""", Dd.Port);
                 log.Debug("priner Name - vai port: " + Dd.Port);
             }
 

@@ -1,7 +1,7 @@
 // Example: LogManagerExt's Logger in an ASP.NET request. The process hosts ASP.NET itself, with
 // this folder as the application folder, and logs once plain, once with entity data and an
 // exception, once a deadlock (written, not mailed), and last from an Angular front end's API
-// request, whose Error.html is three folders up. Error.html lands in this folder; the mails go to
+// request (its logger made first), three folders up. Error.html lands in App_Data; the mails go to
 // the SMTP server that web.config names.
 using System;
 using System.Collections.Generic;
@@ -30,6 +30,7 @@ namespace LogExample
             log4net.Config.XmlConfigurator.Configure();
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("Default.aspx", "", Console.Out));
             var log = new Logger(typeof(RequestHost));
+            var apiLog = new Logger(typeof(RequestHost), true);
 
             log.Debug("Order 42: request started");
             log.Info("Order 42: saving");
@@ -50,9 +51,9 @@ namespace LogExample
             log.Error("Transaction (Process ID 57) was deadlocked on lock resources with another process");
 
             HttpContext.Current.RewritePath("/api/orders/save/Default.aspx");
-            new Logger(typeof(RequestHost), true).Error("Order 43 could not be saved", null, new TimeoutException("The server did not answer"));
+            apiLog.Error("Order 43 could not be saved", null, new TimeoutException("The server did not answer"));
 
-            Console.WriteLine("Logged; Error.html is in " + HttpRuntime.AppDomainAppPath);
+            Console.WriteLine("Logged; Error.html is in " + HttpRuntime.AppDomainAppPath + "App_Data");
         }
     }
 }

@@ -19,7 +19,7 @@ namespace LogManagerExt
     public class Logger
     {
         private StreamWriter ErrorFile;
-        private static bool IsFromAngualr = false;
+        private bool IsFromAngualr = false;
 
         private ILog log = null;
         public Logger(Type T)
@@ -55,7 +55,7 @@ namespace LogManagerExt
         /// <param name="err">Error Message</param>
         public void Error(string Message, List<EAL> ObjE = null, Exception err = null)
         {
-            if (ObjE != null && err != null)
+            if (err != null)
                 Message = this.DataDetails(ObjE, Message, err);
             log.Error(Message + "<br/>", err);
             string Url = "";
@@ -77,12 +77,13 @@ namespace LogManagerExt
             {
                 if (IsFromAngualr)
                 {
-                    Path = HttpContext.Current.Request.MapPath("../../../") + "Error.html";
+                    Path = HttpContext.Current.Request.MapPath("../../../App_Data/") + "Error.html";
                 }
                 else
                 {
-                    Path = HttpContext.Current.Request.MapPath("Error.html");
+                    Path = HttpContext.Current.Request.MapPath("App_Data/Error.html");
                 }
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
                 if (Message.Contains("deadlocked"))
                 {
                     using (ErrorFile = File.AppendText(Path))
@@ -96,10 +97,12 @@ namespace LogManagerExt
                     {
                         ErrorFile.WriteLine(DateTime.Now.ToString() + "::" + Message);
                     }
-                    MailMessage msg = new MailMessage("alerts@mail.example", "support@mail.example", "Error 0.8@ " + Url, Message.ToString());
-                    msg.IsBodyHtml = true;
-                    SmtpClient smt = new SmtpClient();
-                    smt.Send(msg);
+                    using (MailMessage msg = new MailMessage("alerts@mail.example", "support@mail.example", "Error 0.8@ " + Url, Message.ToString()))
+                    using (SmtpClient smt = new SmtpClient())
+                    {
+                        msg.IsBodyHtml = true;
+                        smt.Send(msg);
+                    }
                 }
             }
             catch (Exception Ex)

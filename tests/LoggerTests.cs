@@ -18,7 +18,7 @@ namespace eDriver.Tests
 
         public ExampleRun()
         {
-            string example = Path.Combine(Browser.Stubs, "..", "002_LogManagerExt", "example", "bin", new DirectoryInfo(Browser.ExeFolder).Parent.Name, "net48");
+            string example = Path.Combine(Browser.Stubs, "..", "LogManagerExt", "example", "bin", new DirectoryInfo(Browser.ExeFolder).Parent.Name, "net48");
             File.Delete(Path.Combine(example, "Error.html"));
             File.Delete(Path.Combine(example, "App_Data", "Error.html"));
             File.Delete(Path.Combine(example, "LogExample.log"));

@@ -1,7 +1,6 @@
 using DigiSign;
 using eDriver.Weighbridge;
 using KeyGenerator;
-using log4net;
 using LogManagerExt;
 using Newtonsoft.Json;
 using System;
@@ -9,10 +8,8 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Drawing.Printing;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 
@@ -48,7 +45,6 @@ namespace eDriver
                     string path = Environment.CurrentDirectory + @"\eDriver.exe";
                     manifest = manifest.Replace("#path#", path.Replace(@"\", @"\\"));
                     manifestFireFox = manifestFireFox.Replace("#path#", path.Replace(@"\", @"\\"));
-                    string PathofManifest = mainFest;
 
                     File.WriteAllText(mainFest, manifest);
                     File.WriteAllText(mainFestFireFox, manifestFireFox);
@@ -63,7 +59,7 @@ namespace eDriver
                     {
                         using (var key = regkey.CreateSubKey(ChromeHostRegistryLocation))
                         {
-                            key.SetValue("", PathofManifest,
+                            key.SetValue("", mainFest,
                               Microsoft.Win32.RegistryValueKind.String);
                         }
                     }
@@ -73,7 +69,7 @@ namespace eDriver
                     {
                         using (var key = regkey.CreateSubKey(ChromeHostRegistryLocation))
                         {
-                            key.SetValue("", PathofManifest,
+                            key.SetValue("", mainFest,
                               Microsoft.Win32.RegistryValueKind.String);
                         }
                     }
@@ -82,9 +78,9 @@ namespace eDriver
                     log.Debug("Go for RegistryKey Mainfest.json");
                     #region FireFox
                     log.Debug("Now for FireFox");
-                    string args1 = "REG ADD \"HKLM" + "\\Software\\Mozilla" + "\\NativeMessagingHosts" + "\\in.valdaza.edriver" + "\" /ve /t REG_SZ /d \"" + mainFestFireFox + "\"  /f";
-                    log.Debug("cmd: " + args1);
-                    ProcessStartInfo processInfo = new ProcessStartInfo("cmd", "/c " + args1);
+                    string command = "REG ADD \"HKLM" + "\\Software\\Mozilla" + "\\NativeMessagingHosts" + "\\in.valdaza.edriver" + "\" /ve /t REG_SZ /d \"" + mainFestFireFox + "\"  /f";
+                    log.Debug("cmd: " + command);
+                    ProcessStartInfo processInfo = new ProcessStartInfo("cmd", "/c " + command);
                     processInfo.RedirectStandardOutput = true;
                     processInfo.UseShellExecute = false;
                     processInfo.CreateNoWindow = true;
@@ -103,11 +99,9 @@ namespace eDriver
                 {
                     log.Debug("OpenStandardInput");
                     var stdin = Console.OpenStandardInput();
-                    int length = 0;
-
                     byte[] bytes = new byte[4];
                     stdin.Read(bytes, 0, 4);
-                    length = System.BitConverter.ToInt32(bytes, 0);
+                    int length = System.BitConverter.ToInt32(bytes, 0);
 
                     byte[] messageBytes = new byte[length];
                     for (int i = 0; i < length; i++)
@@ -156,14 +150,14 @@ namespace eDriver
                         else
                         {
                             log.Debug("CMD Print Print");
-                            string mainFolderPath = System.Environment.CurrentDirectory + "\\valdaza.txt";
-                            if (File.Exists(mainFolderPath)) File.Delete(mainFolderPath);
-                            log.Debug(mainFolderPath);
-                            File.AppendAllText(mainFolderPath, Result);
+                            string textFilePath = System.Environment.CurrentDirectory + "\\valdaza.txt";
+                            if (File.Exists(textFilePath)) File.Delete(textFilePath);
+                            log.Debug(textFilePath);
+                            File.AppendAllText(textFilePath, Result);
                             log.Debug("tempFile");
                             if (Dd.Port.IndexOfAny(new[] { '&', '|', '<', '>', '^', '"', '%', '\r', '\n' }) >= 0)
                                 throw new Exception("Invalid port name");
-                            System.Diagnostics.Process.Start("cmd", @"/c " + "type \"" + mainFolderPath + "\">" + Dd.Port);
+                            System.Diagnostics.Process.Start("cmd", @"/c " + "type \"" + textFilePath + "\">" + Dd.Port);
                         }
                     }
                     else if (Dd.PrintType == "Weight")
@@ -183,8 +177,8 @@ namespace eDriver
                         for (int i = 0; i < Allfiles.Length; i++)
                         {
                             log.Debug("deleting old files");
-                            System.IO.FileInfo File = new System.IO.FileInfo(Allfiles[i]);
-                            if (File.CreationTime < System.DateTime.Now.AddMinutes(-5))
+                            System.IO.FileInfo fileInfo = new System.IO.FileInfo(Allfiles[i]);
+                            if (fileInfo.CreationTime < System.DateTime.Now.AddMinutes(-5))
                             {
                                 System.IO.File.Delete(Allfiles[i]);
                             }
@@ -192,9 +186,9 @@ namespace eDriver
                         Dd.DocumentName = Dd.DocumentName.Replace("\\", "_").Replace(".", "_").Replace("*", "").Replace("@", "_").Replace("&", "_").Replace("#", "_").Replace("/", "_");
                         log.Debug(Dd.DocumentName);
 
-                        string FilePath = Dd.DocumentName == "" ? Guid.NewGuid() + "-valdaZa.pdf" : Dd.DocumentName + "-valdaZa.pdf";
-                        log.Debug(FilePath);
-                        string SavePath = mainFolderPath + FilePath;
+                        string FileName = Dd.DocumentName == "" ? Guid.NewGuid() + "-valdaZa.pdf" : Dd.DocumentName + "-valdaZa.pdf";
+                        log.Debug(FileName);
+                        string SavePath = mainFolderPath + FileName;
                         if (File.Exists(SavePath))
                             File.Delete(SavePath); // Try to delete the file
                         log.Debug("Final Path : " + SavePath);
@@ -204,9 +198,9 @@ namespace eDriver
                         if (Dd.WithDigitalSign == 1 && Dd.CertificateName != "")
                         {
                             replySent = true;
-                            bool withDigitalLast = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["DigitalSignLastPage"]);
-                            string ImageName = Convert.ToString(System.Configuration.ConfigurationManager.AppSettings["ImageName"]);
-                            bool StampAllPages = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["DigitalSignAllPage"]);
+                            bool withDigitalLast = Convert.ToBoolean(ConfigurationManager.AppSettings["DigitalSignLastPage"]);
+                            string ImageName = ConfigurationManager.AppSettings["ImageName"];
+                            bool StampAllPages = Convert.ToBoolean(ConfigurationManager.AppSettings["DigitalSignAllPage"]);
                             log.Debug("Start - WithDigitalSign " + ImageName);
                             VFPDigiSign d = new VFPDigiSign();
 
@@ -229,13 +223,13 @@ namespace eDriver
                             d.IsOpenAfterSinged = false;
                             log.Debug("Para Set ");
 
-                            string afterSign = FilePath.Replace("-valdaZa.pdf", "_" + new Random().Next(10000, 90000) + "_Sign.pdf");
+                            string afterSign = FileName.Replace("-valdaZa.pdf", "_" + new Random().Next(10000, 90000) + "_Sign.pdf");
                             string afterSignFull = mainFolderPath + afterSign;
                             log.Debug("File Name Set " + afterSignFull);
                             d.Sign(SavePath, afterSignFull);
                             log.Debug("Sign Completed @ " + afterSignFull);
 
-                            switch ((Dd.SignType).ToLower())
+                            switch (Dd.SignType.ToLower())
                             {
                                 case "pdf":
                                     {
@@ -252,17 +246,17 @@ namespace eDriver
 
 
 
-                                        byte[] bytess = File.ReadAllBytes(afterSignFull);
-                                        string base64 = Convert.ToBase64String(bytess);
+                                        byte[] pdfBytes = File.ReadAllBytes(afterSignFull);
+                                        string base64 = Convert.ToBase64String(pdfBytes);
 
 
-                                        StringBuilder ss = new StringBuilder();
-                                        ss.Append("[{\"ColumnName\":\"FileName\",");
-                                        ss.Append("\"ColumnData\":\"" + afterSign.Replace(".pdf", "") + "\"}");
-                                        ss.Append(",{\"ColumnName\":\"FileData\",");
-                                        ss.Append("\"ColumnData\":\"" + base64 + "\"}]");
+                                        StringBuilder json = new StringBuilder();
+                                        json.Append("[{\"ColumnName\":\"FileName\",");
+                                        json.Append("\"ColumnData\":\"" + afterSign.Replace(".pdf", "") + "\"}");
+                                        json.Append(",{\"ColumnName\":\"FileData\",");
+                                        json.Append("\"ColumnData\":\"" + base64 + "\"}]");
 
-                                        log.Debug("JSONJ: " + ss.ToString());
+                                        log.Debug("JSONJ: " + json.ToString());
                                         System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
                                         
                                         using (var client = new HttpClient())
@@ -273,7 +267,7 @@ namespace eDriver
                                                 log.Debug("Got into link ");
 
                                                 request.Headers.TryAddWithoutValidation("Accept", "application/json");
-                                                request.Content = new StringContent(ss.ToString(), Encoding.UTF8, "application/json");
+                                                request.Content = new StringContent(json.ToString(), Encoding.UTF8, "application/json");
                                                 var task = client.SendAsync(request);
                                                 task.Wait();
                                                 HttpResponseMessage response = task.Result;
@@ -404,12 +398,11 @@ namespace eDriver
         private static void PrintPDF(DriverData Dd, string PrintFile) // PrintFile --> FullPath
         {
             Logger log = new Logger(typeof(ProgramWithLog));
-            string full_path_with_name = PrintFile;
 
             log.Debug("Going to Strat Print files : "+ Dd.Port);
             Process p = new System.Diagnostics.Process();
 
-            p.StartInfo.FileName = full_path_with_name;
+            p.StartInfo.FileName = PrintFile;
             p.StartInfo.UseShellExecute = true;
             p.StartInfo.CreateNoWindow = true;
             p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;

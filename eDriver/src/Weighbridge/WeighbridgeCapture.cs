@@ -59,7 +59,6 @@ namespace eDriver.Weighbridge
             // every pass, so the newest complete frame wins and the stability check sees earlier
             // frames.
             var rawBuffer = new List<byte>();
-            var parser = Parser;
             // The deadline is set before the port is opened, so time spent opening counts against
             // the timeout.
             var deadline = DateTime.UtcNow.AddMilliseconds(opt.TimeoutMs);
@@ -88,7 +87,7 @@ namespace eDriver.Weighbridge
                 while (DateTime.UtcNow < deadline)
                 {
                     DrainPort(port, rawBuffer);
-                    if (TryAcceptReading(rawBuffer.ToArray(), opt.WaitStable, parser, out var ok))
+                    if (TryAcceptReading(rawBuffer.ToArray(), opt.WaitStable, Parser, out var ok))
                     {
                         var formatted = FormatParsedWeight(ok);
                         log.Debug($"Weight capture success: {formatted}", null);
@@ -102,7 +101,7 @@ namespace eDriver.Weighbridge
                 // the last sleep.
                 DrainPort(port, rawBuffer);
 
-                if (TryAcceptReading(rawBuffer.ToArray(), opt.WaitStable, parser, out var atEnd))
+                if (TryAcceptReading(rawBuffer.ToArray(), opt.WaitStable, Parser, out var atEnd))
                 {
                     var formatted = FormatParsedWeight(atEnd);
                     log.Debug($"Weight capture success at timeout boundary: {formatted}", null);
@@ -121,7 +120,7 @@ namespace eDriver.Weighbridge
 
                 throw new InvalidOperationException(
                     "Bytes were received, but no valid parsed weight is available. " +
-                    (WeighbridgeWeightReading.Unparsed().Status));
+                    WeighbridgeWeightReading.Unparsed().Status);
             }
             finally
             {
@@ -174,8 +173,7 @@ namespace eDriver.Weighbridge
             {
                 while (port.BytesToRead > 0)
                 {
-                    var chunk = port.BytesToRead;
-                    var read = new byte[chunk];
+                    var read = new byte[port.BytesToRead];
                     var count = port.Read(read, 0, read.Length);
                     if (count <= 0)
                         break;

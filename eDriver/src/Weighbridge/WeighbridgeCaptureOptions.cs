@@ -1,9 +1,5 @@
-using System;
 using System.Configuration;
 using System.Globalization;
-using System.IO.Ports;
-using LogManagerExt;
-using Newtonsoft.Json;
 
 namespace eDriver.Weighbridge
 {
@@ -22,8 +18,8 @@ namespace eDriver.Weighbridge
         public static WeighbridgeCaptureOptions CreateDefaults()
         {
             WeighbridgeCaptureOptions defaults = new WeighbridgeCaptureOptions();
-            defaults.Baud = GetAppSettingInt("Weighbridge.Baud", 2400);
-            defaults.DataBits = GetAppSettingInt("Weighbridge.DataBits", 8);
+            defaults.Baud = GetAppSettingInt("Weighbridge.Baud", WeighbridgeSerialSettings.DefaultBaudRate);
+            defaults.DataBits = GetAppSettingInt("Weighbridge.DataBits", WeighbridgeSerialSettings.DefaultDataBits);
             defaults.Parity = GetAppSettingString("Weighbridge.Parity", "None");
             defaults.StopBits = GetAppSettingString("Weighbridge.StopBits", "One");
             defaults.Handshake = GetAppSettingString("Weighbridge.Handshake", "None");

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using SL_EAL;
 using System.IO;
 using log4net;
-using log4net.Config;
-using System.Diagnostics;
 using System.Web;
 using System.Net.Mail;
 
@@ -97,7 +94,7 @@ namespace LogManagerExt
                     {
                         ErrorFile.WriteLine(DateTime.Now.ToString() + "::" + Message);
                     }
-                    using (MailMessage msg = new MailMessage("alerts@mail.example", "support@mail.example", "Error 0.8@ " + Url, Message.ToString()))
+                    using (MailMessage msg = new MailMessage("alerts@mail.example", "support@mail.example", "Error 0.8@ " + Url, Message))
                     using (SmtpClient smt = new SmtpClient())
                     {
                         msg.IsBodyHtml = true;
@@ -118,7 +115,7 @@ namespace LogManagerExt
         private string DataDetails(List<EAL> ObjE, string Message, Exception err)
         {
             StringBuilder S = new StringBuilder();
-            S.Append("<h2>#Error 0.8 Details @  " + DateTime.Now.ToString() + "  </h2><hr> Exception: Message " + HttpUtility.HtmlEncode(Convert.ToString(err.Message)) + "=> Trace" + HttpUtility.HtmlEncode(Convert.ToString(err.StackTrace)) + "<br>=> Source" + HttpUtility.HtmlEncode(Convert.ToString(err.Source)));
+            S.Append("<h2>#Error 0.8 Details @  " + DateTime.Now.ToString() + "  </h2><hr> Exception: Message " + HttpUtility.HtmlEncode(err.Message) + "=> Trace" + HttpUtility.HtmlEncode(err.StackTrace) + "<br>=> Source" + HttpUtility.HtmlEncode(err.Source));
             S.Append("<br> <hr /><b>Query Name: " + HttpUtility.HtmlEncode(Message.ToString()) + "</b><br>");
             if (ObjE == null)
             {
@@ -130,7 +127,7 @@ namespace LogManagerExt
             {
                 EAL E = ObjE[i];
                 S.Append("<br>ColumnName: - ");
-                S.Append(HttpUtility.HtmlEncode(Convert.ToString(E.ColumnName)));
+                S.Append(HttpUtility.HtmlEncode(E.ColumnName));
                 S.Append(" => ColumnData: ");
                 S.Append(HttpUtility.HtmlEncode(Convert.ToString(E.ColumnData)));
                 S.Append(" =>ColumnType ");
@@ -142,7 +139,7 @@ namespace LogManagerExt
         private string NoParaDataDetails(string Message, string Url)
         {
             StringBuilder S = new StringBuilder();
-            S.Append("<h2>#WEB API Details @  " + DateTime.Now.ToString() + " </h2><hr> Exception: Message: " + Convert.ToString(Message) + "<br><b> Url : " + HttpUtility.HtmlEncode(Extensions.ToStringE(Url)) + " </b>");
+            S.Append("<h2>#WEB API Details @  " + DateTime.Now.ToString() + " </h2><hr> Exception: Message: " + Message + "<br><b> Url : " + HttpUtility.HtmlEncode(Extensions.ToStringE(Url)) + " </b>");
             S.Append("<br> <hr />");
             return S.ToString();
         }
